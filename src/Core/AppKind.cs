@@ -1,0 +1,7 @@
+namespace Sweep.Core;
+
+public enum AppKind
+{
+    Desktop = 0,
+    Store = 1
+}
