@@ -190,7 +190,7 @@ public static partial class Inventory
         // Only the uninstaller's file name is taken here, without touching the
         // disk; it tells an msiexec uninstall apart from the others.
         var program = uninstall == "" ? ""
-            : Cmd.Split(uninstall).Exe;
+            : Cmd.Split(uninstall).Program;
         app.Msi = msi || Path.GetFileNameWithoutExtension(program)
             .Equals("msiexec", StringComparison.OrdinalIgnoreCase);
 

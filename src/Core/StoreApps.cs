@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using Windows.ApplicationModel;
 using Windows.Management.Deployment;
 
 namespace Sweep.Core;

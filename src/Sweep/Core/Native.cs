@@ -79,6 +79,10 @@ public static partial class Native
         void GetPath([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder file, int max, IntPtr findData, uint flags);
     }
 
+    /// <summary>The shell's own shortcut object, which reads a .lnk through IShellLinkW and IPersistFile.</summary>
+    [ComImport, Guid("00021401-0000-0000-C000-000000000046")]
+    class ShellLink { }
+
     /// <summary>The path a .lnk file launches, or null when it cannot be read.</summary>
     public static string? ShortcutTarget(string lnk)
     {
@@ -288,6 +292,55 @@ public static partial class Native
     [DllImport("advapi32.dll")] static extern bool CloseServiceHandle(IntPtr h);
     [DllImport("advapi32.dll", SetLastError = true)] static extern bool DeleteService(IntPtr svc);
     [DllImport("advapi32.dll", SetLastError = true)] static extern bool ControlService(IntPtr svc, uint ctrl, byte[] status);
+
+    /// <summary>Moves a file or folder to the Recycle Bin with no dialog of any kind; 0 when it went.</summary>
+    public static int Recycle(string path)
+    {
+        SHFILEOPSTRUCTW op = new()
+        {
+            wFunc = 3, // FO_DELETE
+            pFrom = path + "\0\0",
+            fFlags = 0x40 | 0x10 | 0x4 | 0x400, // ALLOWUNDO | NOCONFIRMATION | SILENT | NOERRORUI
+        };
+        int result = SHFileOperationW(ref op);
+        return result == 0 && op.fAnyOperationsAborted ? 1223 /*ERROR_CANCELLED*/ : result;
+    }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    struct SHFILEOPSTRUCTW
+    {
+        public IntPtr hwnd;
+        public uint wFunc;
+        public string pFrom;
+        public string? pTo;
+        public ushort fFlags;
+        public bool fAnyOperationsAborted;
+        public IntPtr hNameMappings;
+        public string? lpszProgressTitle;
+    }
+    [DllImport("shell32.dll", CharSet = CharSet.Unicode)] static extern int SHFileOperationW(ref SHFILEOPSTRUCTW op);
+
+    /// <summary>Asks System Restore for a restore point before an uninstall; 0 when one was made, else
+    /// the Windows error (1058 when System Protection is off).</summary>
+    public static int RestorePoint(string description)
+    {
+        RESTOREPOINTINFOW info = new() { dwEventType = 100 /*BEGIN_SYSTEM_CHANGE*/, dwRestorePtType = 1 /*APPLICATION_UNINSTALL*/, szDescription = description };
+        if (!SRSetRestorePointW(ref info, out STATEMGRSTATUS status)) return status.nStatus == 0 ? -1 : (int)status.nStatus;
+        info = new() { dwEventType = 101 /*END_SYSTEM_CHANGE*/, llSequenceNumber = status.llSequenceNumber, szDescription = description };
+        SRSetRestorePointW(ref info, out _);
+        return 0;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Unicode)]
+    struct RESTOREPOINTINFOW
+    {
+        public int dwEventType, dwRestorePtType;
+        public long llSequenceNumber;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)] public string szDescription;
+    }
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    struct STATEMGRSTATUS { public uint nStatus; public long llSequenceNumber; }
+    [DllImport("srclient.dll", CharSet = CharSet.Unicode)] static extern bool SRSetRestorePointW(ref RESTOREPOINTINFOW info, out STATEMGRSTATUS status);
 
     [DllImport("msi.dll", SetLastError = false, CharSet = CharSet.Unicode)]
     static extern int MsiQueryProductStateW(string product);

@@ -167,13 +167,13 @@ public static partial class Names
 
         // The name of the folder the program lives in, unless that location was
         // worked out rather than declared by the program.
-        if (app is { Kind: AppKind.Machine, Location.Length: > 0, LocationDerived: false })
+        if (app is { Kind: AppKind.Desktop, Location.Length: > 0, LocationDerived: false })
         {
             Add(Path.GetFileName(app.Location));
         }
 
         // The registry key's name, unless it is a GUID; Inno Setup's "_is1" suffix is dropped.
-        if (app.Kind == AppKind.Machine && !LooksLikeGuid().IsMatch(app.KeyName))
+        if (app.Kind == AppKind.Desktop && !LooksLikeGuid().IsMatch(app.KeyName))
         {
             var name = app.KeyName.EndsWith("_is1", StringComparison.OrdinalIgnoreCase)
                 ? app.KeyName[..^4] : app.KeyName;

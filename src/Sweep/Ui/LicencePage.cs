@@ -104,7 +104,7 @@ public sealed class LicencePage : PageBase
     private readonly StackPanel _keyPanel;
     private readonly StackPanel _ownerPanel;
 
-    private readonly TextBlock _state = ThemeKit.MakeText("", 24, weight: true);
+    private readonly TextBlock _state = ThemeKit.MakeText("", 24, bold: true);
     private readonly TextBlock _message = ThemeKit.MakeText("", 13.5, wrap: true);
     private readonly TextBlock _detail = ThemeKit.MakeText("", 12.5, ThemeKit.Dim, wrap: true);
     private readonly TextBlock _note = ThemeKit.MakeText("", 12.5, ThemeKit.Dim, wrap: true);

@@ -85,7 +85,7 @@ public static class Program
         if (list != null)
         {
             var apps = Inventory.Read();
-            Inventory.MeasureMissing(apps, () => { });
+            Inventory.MeasureMissing(apps, () => { }, CancellationToken.None);
             File.WriteAllText(list, JsonSerializer.Serialize(apps, Pretty));
             return 0;
         }
@@ -97,7 +97,7 @@ public static class Program
         if (export != null)
         {
             var apps = Inventory.Read().Where(a => !a.HiddenByWindows).ToList();
-            Inventory.MeasureMissing(apps, () => { });
+            Inventory.MeasureMissing(apps, () => { }, CancellationToken.None);
             Export.Apps(apps, export);
             return 0;
         }
@@ -174,7 +174,7 @@ public static class Program
                             "certain" => leftover.Confidence == Conf.Certain,
                             _ => false,
                         };
-                    if (remove == "none") job.KeepEverything(); else job.Remove();
+                    if (remove == "none") job.KeepEverything(); else job.Remove(restorePoint: false);
                 }
 
                 File.WriteAllText(output, JsonSerializer.Serialize(new

@@ -37,7 +37,7 @@ public static class Catalog
                 Changed?.Invoke();
                 try
                 {
-                    Apps = Demo ? Sweep.Core.Demo.Apps() : Inventory.Read(elevated: true);
+                    Apps = Demo ? Sweep.Core.Demo.Apps() : Inventory.Read(icons: true);
                 }
                 catch (Exception ex)
                 {
@@ -84,7 +84,7 @@ public static class Restore
         {
             var r = Elevation.Call(new HelperRequest { Cmd = "restore", BackupDir = row.Backup });
             Elevation.Close();
-            if (r.Cancelled) return ActionResult.Fail((msgs.Count > 0 ? string.Join(" ", msgs) + " " : "") + "The machine-wide part was not restored: " + r.Message, Cancelled: true);
+            if (r.Cancelled) return ActionResult.Fail((msgs.Count > 0 ? string.Join(" ", msgs) + " " : "") + "The machine-wide part was not restored: " + r.Message, cancelled: true);
             if (r.Message != "") msgs.Add(r.Message);
             ok &= r.Ok;
         }
