@@ -64,7 +64,7 @@ public sealed class MainWindow : Window
     }
 
     /// <summary>The whole window is the lock screen for as long as Sweep may not run.</summary>
-    private void Lock() => Content = Licensing.Status.CanRun ? _shell : _lock ??= new LockScreen();
+    private void Lock() => Content = Licensing.Status.CanRun ? _shell : (_lock ??= new LockScreen());
 
     private void Show(string name)
     {

@@ -25,7 +25,6 @@ public sealed class ProgramsPage : PageBase
 
     public ProgramsPage()
     {
-        _search.Width = 280;
         _search.TextChanged += (_, _) => Rebuild();
         var refresh = ThemeKit.Ghost("Refresh");
         refresh.Click += (_, _) => Catalog.Refresh();
@@ -104,49 +103,61 @@ public sealed class ProgramsPage : PageBase
         _rows.Children.Clear();
         var all = Visible();
         _ticked.IntersectWith(all.Select(a => a.Id));
-        _queue.IsEnabled = _ticked.Count > 0;
-        _queue.Content = _ticked.Count == 0 ? "Uninstall selected" : "Uninstall " + Fmt.Count(_ticked.Count, "selected", "selected");
-
-        if (Catalog.Loading && all.Count == 0)
-        {
-            _count.Text = "Reading the installed programs…";
-            ShowDetail(null);
-            return;
-        }
+        Ticked();
 
         var apps = Listed();
-        _count.Text = Fmt.Count(apps.Count, "program", "programs") + (apps.Count == all.Count ? "" : " of " + all.Count)
-                      + "  ·  " + Fmt.Size(apps.Where(a => a.Size > 0).Sum(a => a.Size)) + " in all";
-        if (apps.Count == 0)
-            _rows.Children.Add(Padded(ThemeKit.MakeText("No program matches.", 12.5, ThemeKit.Faint)));
+        _count.Text = Catalog.Loading ? "Reading the installed programs…"
+            : Fmt.Count(apps.Count, "program", "programs") + (apps.Count == all.Count ? "" : " of " + all.Count)
+              + "  ·  " + Fmt.Size(apps.Where(a => a.Size > 0).Sum(a => a.Size)) + " in all";
+        _rows.Children.Add(Header());
+        if (apps.Count == 0 && !Catalog.Loading)
+            _rows.Children.Add(new TextBlock { Text = "No program matches.", FontSize = 12.5, Foreground = ThemeKit.Faint, Margin = new Thickness(10) });
         foreach (var app in apps) _rows.Children.Add(Row(app));
         ShowDetail(all.FirstOrDefault(a => a.Id == _picked));
     }
 
-    private static FrameworkElement Padded(FrameworkElement e)
+    private void Ticked()
     {
-        e.Margin = new Thickness(10);
-        return e;
+        _queue.IsEnabled = _ticked.Count > 0;
+        _queue.Content = _ticked.Count == 0 ? "Uninstall selected" : "Uninstall " + Fmt.Count(_ticked.Count, "selected", "selected");
+    }
+
+    /// <summary>The list's columns: tick, icon, name, size, installed, last used.</summary>
+    private static Grid Columns()
+    {
+        var grid = new Grid();
+        foreach (var w in new[] { new GridLength(26), new GridLength(36), new GridLength(3.2, GridUnitType.Star),
+                                  new GridLength(1, GridUnitType.Star), new GridLength(1.1, GridUnitType.Star), new GridLength(1.1, GridUnitType.Star) })
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = w });
+        return grid;
+    }
+
+    private static UIElement Header()
+    {
+        var grid = Columns();
+        grid.Margin = new Thickness(8, 4, 8, 6);
+        foreach (var (text, col) in new[] { ("Program", 2), ("Size", 3), ("Installed", 4), ("Last used", 5) })
+        {
+            var label = ThemeKit.MakeText(text, 11.5, ThemeKit.Dim, bold: true);
+            Grid.SetColumn(label, col);
+            grid.Children.Add(label);
+        }
+        return grid;
     }
 
     private UIElement Row(InstalledApp app)
     {
-        var grid = new Grid();
-        foreach (var w in new[] { 0.0, 0.0, 3.2, 1.0, 1.1, 1.1 })
-            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = w == 0 ? GridLength.Auto : new GridLength(w, GridUnitType.Star) });
+        var grid = Columns();
         void put(UIElement e, int col) { if (e is FrameworkElement f) f.VerticalAlignment = VerticalAlignment.Center; Grid.SetColumn(e, col); grid.Children.Add(e); }
 
-        var box = new CheckBox { IsChecked = _ticked.Contains(app.Id), IsEnabled = !app.Self, Margin = new Thickness(0, 0, 10, 0) };
+        var box = new CheckBox { IsChecked = _ticked.Contains(app.Id), IsEnabled = !app.Self };
         box.Click += (_, _) =>
         {
             if (box.IsChecked == true) _ticked.Add(app.Id); else _ticked.Remove(app.Id);
-            _queue.IsEnabled = _ticked.Count > 0;
-            _queue.Content = _ticked.Count == 0 ? "Uninstall selected" : "Uninstall " + Fmt.Count(_ticked.Count, "selected", "selected");
+            Ticked();
         };
         put(box, 0);
-        var icon = IconOf(app, 24);
-        icon.Margin = new Thickness(0, 0, 12, 0);
-        put(icon, 1);
+        put(IconOf(app, 24), 1);
 
         var name = ThemeKit.Line_(8, ThemeKit.MakeText(app.Name, 13.5, bold: true));
         if (app.Warning != "") name.Children.Add(ThemeKit.Chip(app.Warning, ThemeKit.Watch));
