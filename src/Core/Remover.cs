@@ -17,9 +17,6 @@ public static class Remover
     /// <summary>A scheduled task as it was before it was deleted, and whether an administrator saved it.</summary>
     public sealed record SavedTask(string Path, bool Admin, string Xml);
 
-    private const string NeedsAdmin = "needs-admin";
-    private const string InBackup = "Removed. A copy is in the registry backup.";
-
     /// <summary>Removes each item that Guard lets through. Where Windows refuses for want of rights and this
     /// process is not an administrator, the Outcome is "needs-admin", so that Job hands it to the helper.</summary>
     public static void Remove(List<Leftover> items, string backupDir, string regFile)
@@ -44,7 +41,7 @@ public static class Remover
             }
             catch (Exception e) when (Denied(e) && !Native.IsAdmin)
             {
-                it.Outcome = NeedsAdmin;
+                it.Outcome = "needs-admin";
             }
             catch (Exception e)
             {
@@ -71,16 +68,10 @@ public static class Remover
 
     // ---- the registry ----
 
-    /// <summary>"HKCU\Software\X" as the hive and the path below it.</summary>
-    private static (string Hive, string Sub) Split(string key)
-    {
-        int cut = key.IndexOf('\\');
-        return (key[..cut], key[(cut + 1)..]);
-    }
-
     private static string RemoveRegistry(Leftover it, string regFile)
     {
-        var (hive, sub) = Split(it.Path);
+        int cut = it.Path.IndexOf('\\');
+        var (hive, sub) = (it.Path[..cut], it.Path[(cut + 1)..]);
         using var root = Inventory.Base(hive);
         using var key = root.OpenSubKey(sub, writable: true);
         if (key == null || (it.Kind == "regvalue" && key.GetValue(it.ValueName) == null)) return "It was already gone.";
@@ -98,7 +89,7 @@ public static class Remover
             Append(regFile, reg);
             key.DeleteValue(it.ValueName, false);
         }
-        return InBackup;
+        return "Removed. A copy is in the registry backup.";
     }
 
     private static string RemoveService(string name, string regFile)
@@ -157,18 +148,13 @@ public static class Remover
 
     // ---- scheduled tasks ----
 
-    /// <summary>The Task Scheduler, reached through late binding as LeftoverScan reaches it.</summary>
-    private static dynamic Scheduler()
-    {
-        dynamic service = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service")!)!;
-        service.Connect();
-        return service;
-    }
-
     private static string RemoveTask(string path, string backupDir)
     {
+        // The Task Scheduler is reached through late binding, as LeftoverScan reaches it.
+        dynamic service = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service")!)!;
+        service.Connect();
         int cut = path.LastIndexOf('\\');
-        dynamic folder = Scheduler().GetFolder(cut == 0 ? "\\" : path[..cut]);
+        dynamic folder = service.GetFolder(cut == 0 ? "\\" : path[..cut]);
         dynamic task = folder.GetTask(path[(cut + 1)..]);
         Directory.CreateDirectory(backupDir);
         File.WriteAllText(Path.Combine(backupDir, $"task-{Guid.NewGuid():N}.json"),
