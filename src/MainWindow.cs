@@ -11,8 +11,9 @@ namespace Sweep.Ui;
 /// </summary>
 public sealed class MainWindow : Window
 {
-    private readonly PageBase[] _pages = [new ProgramsPage(), new UninstallPage(), new HistoryPage(), new SettingsPage(), new LicencePage()];
-    private readonly Dictionary<string, Border> _entries = new();
+    /// <summary>Each page by its title, with its side-bar entry and what holds it: the page itself where it
+    /// fills the window, else a scroller made once.</summary>
+    private readonly Dictionary<string, (PageBase Page, Border Entry, FrameworkElement Host)> _pages = new();
     private readonly TextBlock _title = ThemeKit.MakeText("", 22, bold: true);
     private readonly ContentControl _area = new();
     private readonly Grid _shell = new();
@@ -32,7 +33,7 @@ public sealed class MainWindow : Window
         var head = ThemeKit.Line_(10, Logo(26), word);
         head.Margin = new Thickness(6, 0, 0, 22);
         side.Children.Add(head);
-        foreach (var page in _pages)
+        foreach (var page in new PageBase[] { new ProgramsPage(), new UninstallPage(), new HistoryPage(), new SettingsPage(), new LicencePage() })
         {
             var entry = new Border
             {
@@ -41,7 +42,8 @@ public sealed class MainWindow : Window
                 Margin = new Thickness(0, 0, 0, 2),
             };
             entry.MouseLeftButtonUp += (_, _) => Show(page.Title);
-            _entries[page.Title] = entry;
+            page.Margin = new Thickness(0, 0, 0, page.Fills ? 22 : 28);
+            _pages[page.Title] = (page, entry, page.Fills ? page : new ScrollViewer { Content = page, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
             side.Children.Add(entry);
         }
 
@@ -68,18 +70,15 @@ public sealed class MainWindow : Window
 
     private void Show(string name)
     {
-        var page = _pages.FirstOrDefault(p => p.Title == name);
-        if (page == null) return;
-        foreach (var (title, entry) in _entries)
+        if (!_pages.TryGetValue(name, out var shown)) return;
+        foreach (var (title, (_, entry, _)) in _pages)
         {
             if (title == name) entry.SetResourceReference(Border.BackgroundProperty, "Selected");
             else entry.Background = Brushes.Transparent;
         }
-        _title.Text = page.Title;
-        (_area.Content as ScrollViewer)?.ClearValue(ContentControl.ContentProperty);
-        page.Margin = new Thickness(0, 0, 0, page.Fills ? 22 : 28);
-        _area.Content = page.Fills ? page : new ScrollViewer { Content = page, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        page.Shown();
+        _title.Text = name;
+        _area.Content = shown.Host;
+        shown.Page.Shown();
     }
 
     /// <summary>Sweep's mark: a broom stroke on the accent colour.</summary>

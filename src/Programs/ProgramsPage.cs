@@ -73,12 +73,12 @@ public sealed class ProgramsPage : PageBase
     /// <summary>The rows the list can show: what Windows does not hide from its own list either.</summary>
     private static List<InstalledApp> Visible() => Catalog.Apps.Where(a => !a.HiddenByWindows).ToList();
 
-    private List<InstalledApp> Listed()
+    private List<InstalledApp> Listed(List<InstalledApp> visible)
     {
         var s = App.Data.LoadSettings();
         var now = DateTime.Now;
         var text = _search.Text.Trim();
-        var apps = Visible().Where(a => text == ""
+        var apps = visible.Where(a => text == ""
             || a.Name.Contains(text, StringComparison.CurrentCultureIgnoreCase)
             || a.Publisher.Contains(text, StringComparison.CurrentCultureIgnoreCase));
         apps = _filter switch
@@ -105,7 +105,7 @@ public sealed class ProgramsPage : PageBase
         _ticked.IntersectWith(all.Select(a => a.Id));
         Ticked();
 
-        var apps = Listed();
+        var apps = Listed(all);
         _count.Text = Catalog.Loading ? "Reading the installed programs…"
             : Fmt.Count(apps.Count, "program", "programs") + (apps.Count == all.Count ? "" : " of " + all.Count)
               + "  ·  " + Fmt.Size(apps.Where(a => a.Size > 0).Sum(a => a.Size)) + " in all";
