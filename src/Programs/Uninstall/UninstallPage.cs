@@ -299,7 +299,7 @@ public sealed class UninstallPage : PageBase
         _doneText.Text = string.Join(" ", lines);
 
         _doneList.Children.Clear();
-        foreach (var l in ticked.Where(l => !l.Removed))
+        foreach (var l in ticked.Where(l => !l.Removed && l.Outcome != ""))
             _doneList.Children.Add(ThemeKit.Stack(1, ThemeKit.MakeText(l.Shown, 12.5, bold: false, wrap: true),
                                                 ThemeKit.MakeText(l.Outcome, 12, ThemeKit.Bad, wrap: true)));
     }
