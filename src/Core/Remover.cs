@@ -137,7 +137,8 @@ public static class Remover
         return (name == "" ? "@" : Quote(name)) + "=" + key.GetValueKind(name) switch
         {
             // A string with a line break or another control character cannot stand between quotes on a .reg line.
-            RegistryValueKind.String => ((string)data!).Any(char.IsControl) ? Hex("(1)", Encoding.Unicode.GetBytes((string)data! + "\0")) : Quote((string)data!),
+            RegistryValueKind.String when ((string)data!).Any(char.IsControl) => Hex("(1)", Encoding.Unicode.GetBytes((string)data! + "\0")),
+            RegistryValueKind.String => Quote((string)data!),
             RegistryValueKind.DWord => "dword:" + ((int)data!).ToString("x8"),
             RegistryValueKind.QWord => Hex("(b)", BitConverter.GetBytes((long)data!)),
             RegistryValueKind.ExpandString => Hex("(2)", Encoding.Unicode.GetBytes((string)data! + "\0")),
