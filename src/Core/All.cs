@@ -104,15 +104,15 @@ public static class Restore
 /// <summary>The user's database.</summary>
 public sealed class HistoryDatabase : IDisposable
 {
-    private readonly SqliteConnection _c;
+    private readonly SqliteConnection _connection;
     private readonly object _gate = new();
 
     public HistoryDatabase()
     {
         Paths.EnsureDataDir();
         var cs = new SqliteConnectionStringBuilder { DataSource = Paths.DbFile }.ToString();
-        _c = new SqliteConnection(cs);
-        _c.Open();
+        _connection = new SqliteConnection(cs);
+        _connection.Open();
         Exec("PRAGMA journal_mode=WAL; PRAGMA synchronous=NORMAL; PRAGMA busy_timeout=5000;");
         // Kind as of the moment of the removal.
         Exec(@"CREATE TABLE IF NOT EXISTS history (id INTEGER PRIMARY KEY AUTOINCREMENT, ts INTEGER NOT NULL, name TEXT NOT NULL, publisher TEXT NOT NULL DEFAULT '',
@@ -121,11 +121,11 @@ public sealed class HistoryDatabase : IDisposable
 CREATE TABLE IF NOT EXISTS state (key TEXT PRIMARY KEY, value TEXT NOT NULL);");
     }
 
-    public void Dispose() => _c.Dispose();
+    public void Dispose() => _connection.Dispose();
 
     private SqliteCommand Cmd(string sql, params (string, object?)[] args)
     {
-        var cmd = _c.CreateCommand();
+        var cmd = _connection.CreateCommand();
         cmd.CommandText = sql;
         foreach (var (k, v) in args) cmd.Parameters.AddWithValue(k, v ?? DBNull.Value);
         return cmd;

@@ -179,7 +179,7 @@ public static class Elevation
 				return new HelperReply { Ok = true, Items = r.Items };
 			case "restore":
 				if (!InBackups(r.BackupDir)) return new HelperReply { Message = "That is not one of Sweep's backup folders." };
-				var back = Remover.RestoreLocal(r.BackupDir, restart: true);
+				var back = Remover.RestoreLocal(r.BackupDir, admin: true);
 				return new HelperReply { Ok = back.Ok, Message = back.Message };
 			case "restorepoint":
 				var point = Remover.RestorePoint(r.Text);

@@ -299,7 +299,7 @@ public static partial class Guard
                 components = components.Skip(1).ToArray();
             bool MatchesComponentShape(params string[] shape) => components.Length == shape.Length && shape.Select((s, i) =>
                 s == "?" || s.Equals(components[i], StringComparison.OrdinalIgnoreCase)).All(x => x);
-            string? refuse()
+            string? Refuse()
             {
                 if (components.Length == 0) return "it is the file-type root";
                 if (components[0].Equals("CLSID", StringComparison.OrdinalIgnoreCase))
@@ -324,7 +324,7 @@ public static partial class Guard
                 return components.Length == 1 && !CoreClass(components[0])
                     ? null : "it is a file type that belongs to Windows or is shared";
             }
-            return refuse();
+            return Refuse();
         }
         if (parts[0].Equals("Microsoft", StringComparison.OrdinalIgnoreCase))
         {

@@ -329,14 +329,14 @@ public static partial class Inventory
             // the installer pointed that name at.
             if (app.Location != "" && Directory.Exists(app.Location))
             {
-                var exes = new DirectoryInfo(app.Location)
+                var largest = new DirectoryInfo(app.Location)
                     .EnumerateFiles("*.exe")
                     .Where(f => !f.Name.StartsWith("unins", StringComparison.OrdinalIgnoreCase))
                     .OrderByDescending(f => f.Length)
                     .FirstOrDefault();
-                if (exes != null)
+                if (largest != null)
                 {
-                    var icon = Native.Icon(exes.FullName, 0);
+                    var icon = Native.Icon(largest.FullName, 0);
                     if (icon != null) return icon;
                 }
             }

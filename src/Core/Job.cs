@@ -22,12 +22,12 @@ public sealed class Job
     public long Freed { get; private set; }
     public bool Busy => Phase is "uninstalling" or "scanning" or "removing";
 
-    private HistoryDatabase hc;
+    private HistoryDatabase _db;
     private System.Threading.CancellationTokenSource _waiting;
 
     public Job(HistoryDatabase db)
     {
-        hc = db;
+        _db = db;
         Entries = new System.Collections.Generic.List<QueueEntry>();
         Found = new System.Collections.Generic.List<Leftover>();
         Phase = "idle";
@@ -90,7 +90,7 @@ public sealed class Job
                 }
             }
             if (entry.Gone)
-                entry.HistoryId = hc.AddHistory(entry.App, entry.Forced, entry.Forced ? "Forced removal" : "Uninstalled");
+                entry.HistoryId = _db.AddHistory(entry.App, entry.Forced, entry.Forced ? "Forced removal" : "Uninstalled");
             Changed?.Invoke();
         }
         var gone = Entries.Where(e => e.Gone).ToList();
@@ -142,7 +142,7 @@ public sealed class Job
         Phase = "removing";
         Say("");
         Changed?.Invoke();
-        string pth = "";
+        string pointNote = "";
         if (restorePoint && picked.Count > 0)
         {
             string name = "Sweep: before removing leftovers of " + string.Join(", ", Entries.Where(e => e.Gone).Select(e => e.App.Name));
@@ -163,7 +163,7 @@ public sealed class Job
                 Changed?.Invoke();
                 return;
             }
-            pth = ar.Message;
+            pointNote = ar.Message;
             Log.Write("Restore point: " + ar.Message);
         }
         foreach (var e in Entries.Where(e => e.Gone))
@@ -176,13 +176,13 @@ public sealed class Job
                 var here = files.Where(l => !l.Admin || Native.IsAdmin).ToList();
                 if (here.Count > 0)
                     Remover.Remove(here, backup, "user.reg");
-                var up_files = files.Where(l => !l.Removed && (l.Outcome == "needs-admin" || (l.Admin && !Native.IsAdmin && l.Outcome == ""))).ToList();
-                if (up_files.Count > 0)
+                var elevatedFiles = files.Where(l => !l.Removed && (l.Outcome == "needs-admin" || (l.Admin && !Native.IsAdmin && l.Outcome == ""))).ToList();
+                if (elevatedFiles.Count > 0)
                 {
-                    foreach (var file in up_files) file.Outcome = "";
-                    var r = Elevation.Call(new HelperRequest { Cmd = "remove", Items = up_files, BackupDir = backup });
+                    foreach (var file in elevatedFiles) file.Outcome = "";
+                    var r = Elevation.Call(new HelperRequest { Cmd = "remove", Items = elevatedFiles, BackupDir = backup });
                     var result = r.Items.ToDictionary(i => i.Key);
-                    foreach (var file in up_files)
+                    foreach (var file in elevatedFiles)
                     {
                         if (r.Ok && result.TryGetValue(file.Key, out var done))
                         {
@@ -203,7 +203,7 @@ public sealed class Job
             foreach (var f in files.Where(l => l.Outcome is "" or "needs-admin"))
                 f.Outcome = "Not removed.";
             long freed = files.Where(l => l.Removed && l.IsFile).Sum(l => l.Size);
-            hc.UpdateHistory(e.HistoryId, freed, Directory.Exists(backup) ? backup : "", files);
+            _db.UpdateHistory(e.HistoryId, freed, Directory.Exists(backup) ? backup : "", files);
             foreach (var f in files) Log.Write($"Leftover of {e.App.Name}: {f.Shown}: {f.Outcome}");
         }
         Elevation.Close();
@@ -211,7 +211,7 @@ public sealed class Job
         Failed = picked.Count(l => !l.Removed);
         Freed = picked.Where(l => l.Removed && l.IsFile).Sum(l => l.Size);
         Phase = "done";
-        Say(pth, pth != "" && !pth.StartsWith("System Restore point created"));
+        Say(pointNote, pointNote != "" && !pointNote.StartsWith("System Restore point created"));
         Changed?.Invoke();
     }
 

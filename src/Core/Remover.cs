@@ -177,22 +177,22 @@ public static class Remover
         ? (false, false, 0)
         : (File.Exists(Path.Combine(backupDir, "user.reg")), File.Exists(Path.Combine(backupDir, "admin.reg")), SavedTasks(backupDir).Count);
 
-    /// <summary>Puts back one part of a backup: with <paramref name="restart"/> false what the user's own
+    /// <summary>Puts back one part of a backup: with <paramref name="admin"/> false what the user's own
     /// process saved, with it true what an administrator saved. The Message is "" where there was nothing.</summary>
-    public static ActionResult RestoreLocal(string backupDir, bool restart)
+    public static ActionResult RestoreLocal(string backupDir, bool admin)
     {
         var said = new List<string>();
         bool ok = true;
-        var reg = Path.Combine(backupDir, restart ? "admin.reg" : "user.reg");
+        var reg = Path.Combine(backupDir, admin ? "admin.reg" : "user.reg");
         if (File.Exists(reg))
         {
             var (code, output) = Run("reg.exe", $"import \"{reg}\" /reg:64");
             ok &= code == 0;
-            said.Add(code == 0 ? (restart ? "The machine-wide registry backup was written back." : "The registry backup was written back.")
+            said.Add(code == 0 ? (admin ? "The machine-wide registry backup was written back." : "The registry backup was written back.")
                                : "The registry backup could not be written back: " + output);
         }
 
-        var tasks = SavedTasks(backupDir).Where(t => t.Admin == restart).ToList();
+        var tasks = SavedTasks(backupDir).Where(t => t.Admin == admin).ToList();
         int back = 0;
         foreach (var task in tasks)
         {

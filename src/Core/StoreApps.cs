@@ -63,12 +63,12 @@ public static class StoreApps
 
                 // The manifest gives the display name and whether the package is the
                 // registered part of a desktop program.
-                (string display, bool lets_remove) = Manifest(app);
+                (string display, bool hidden) = Manifest(app);
                 if (display != "") app.Name = display;
-                app.HiddenByWindows = lets_remove || SystemApps.Contains(package.Id.Name);
+                app.HiddenByWindows = hidden || SystemApps.Contains(package.Id.Name);
 
                 Classify.Store(app, package.Id.Name);
-                if (lets_remove && app.Warning == "")
+                if (hidden && app.Warning == "")
                 {
                     app.Warning = "Windows component";
                     app.WarningWhy = "This package is the registered part of a desktop program, which Windows lists separately. Remove that program instead.";

@@ -48,9 +48,9 @@ public static class Uninstaller
 
         var (exe, arg) = Cmd.Split(app.UninstallString);
         string full = Cmd.Resolve(exe) ?? exe;
-        string full_line = (Quote(full) + " " + arg).Trim();
+        string fullLine = (Quote(full) + " " + arg).Trim();
 
-        if (!silent) return new Plan(full_line, false, Dir(full));
+        if (!silent) return new Plan(fullLine, false, Dir(full));
 
         if (app.Inno)
             return new Plan((Quote(full) + " " + arg + " /VERYSILENT /SUPPRESSMSGBOXES /NORESTART").Replace("  ", " "), true, Dir(full));
@@ -138,12 +138,12 @@ public static class Uninstaller
     {
         if (app.Kind != AppKind.Desktop || app.Hive != "HKLM" || Native.IsAdmin || app.UninstallerMissing || app.Self)
         {
-            var (r, needs_admin) = RunLocal(app, silent, stop);
-            if (!needs_admin) return r;
+            var (r, needsAdmin) = RunLocal(app, silent, stop);
+            if (!needsAdmin) return r;
         }
 
-        string event_name = @"Local\Sweep-stop-" + System.Guid.NewGuid().ToString("N");
-        using var go = new EventWaitHandle(false, EventResetMode.ManualReset, event_name);
+        string eventName = @"Local\Sweep-stop-" + System.Guid.NewGuid().ToString("N");
+        using var go = new EventWaitHandle(false, EventResetMode.ManualReset, eventName);
         var link = stop.Register(() => { try { go.Set(); } catch { } });
         try
         {
@@ -154,7 +154,7 @@ public static class Uninstaller
                 Wow = app.Wow,
                 KeyName = app.KeyName,
                 Silent = silent,
-                StopEvent = event_name
+                StopEvent = eventName
             });
             return new ActionResult(r.Ok, r.Message, r.Cancelled);
         }

@@ -50,16 +50,16 @@ public sealed class HistoryPage : PageBase
     {
         var grid = new Grid();
         foreach (var w in new double[] { 3.0, 1.4, 1.5, 1 }) grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(w, GridUnitType.Star) });
-        void put(UIElement e, int col) { if (e is FrameworkElement f) f.VerticalAlignment = VerticalAlignment.Center; Grid.SetColumn(e, col); grid.Children.Add(e); }
+        void Put(UIElement e, int col) { if (e is FrameworkElement f) f.VerticalAlignment = VerticalAlignment.Center; Grid.SetColumn(e, col); grid.Children.Add(e); }
 
         int removed = row.Items.Count(i => i.Removed);
-        var name = ThemeKit.Line_(8, ThemeKit.MakeText(row.Name, 13.5, bold: true));
+        var name = ThemeKit.Inline(8, ThemeKit.MakeText(row.Name, 13.5, bold: true));
         if (row.Forced) name.Children.Add(ThemeKit.Chip("Forced removal", ThemeKit.Watch));
         if (row.RestoredTs > 0) name.Children.Add(ThemeKit.Chip("Registry restored", ThemeKit.Blue));
-        put(ThemeKit.Stack(2, name, ThemeKit.MakeText((row.Publisher == "" ? "Unknown publisher" : row.Publisher) + (row.Version == "" ? "" : "  ·  " + row.Version), 12, ThemeKit.Dim)), 0);
-        put(ThemeKit.MakeText(Fmt.When(row.Ts), 12.5, ThemeKit.Dim), 1);
-        put(ThemeKit.MakeText(removed == 0 ? "No leftovers removed" : Fmt.Count(removed, "leftover removed", "leftovers removed"), 12.5, ThemeKit.Dim), 2);
-        put(ThemeKit.MakeText(row.Freed > 0 ? Fmt.Size(row.Freed) + " freed" : "–", 12.5, ThemeKit.Dim), 3);
+        Put(ThemeKit.Stack(2, name, ThemeKit.MakeText((row.Publisher == "" ? "Unknown publisher" : row.Publisher) + (row.Version == "" ? "" : "  ·  " + row.Version), 12, ThemeKit.Dim)), 0);
+        Put(ThemeKit.MakeText(Fmt.When(row.Ts), 12.5, ThemeKit.Dim), 1);
+        Put(ThemeKit.MakeText(removed == 0 ? "No leftovers removed" : Fmt.Count(removed, "leftover removed", "leftovers removed"), 12.5, ThemeKit.Dim), 2);
+        Put(ThemeKit.MakeText(row.Freed > 0 ? Fmt.Size(row.Freed) + " freed" : "–", 12.5, ThemeKit.Dim), 3);
 
         var header = new Border
         {
@@ -103,9 +103,9 @@ public sealed class HistoryPage : PageBase
             }
         }
 
-        var (regOk, admin, sticky) = Catalog.Demo ? (true, true, 0) : Remover.Holds(row.Backup);
+        var (user, admin, tasks) = Catalog.Demo ? (true, true, 0) : Remover.Holds(row.Backup);
         var buttons = new WrapPanel { Margin = new Thickness(0, 14, 0, 0) };
-        var restore = new Button { Content = "Restore registry backup", IsEnabled = regOk || admin || sticky > 0, Margin = new Thickness(0, 0, 8, 0) };
+        var restore = new Button { Content = "Restore registry backup", IsEnabled = user || admin || tasks > 0, Margin = new Thickness(0, 0, 8, 0) };
         restore.Click += async (_, _) => await RunRestore(row, admin);
         buttons.Children.Add(restore);
         if (row.Backup != "" && Directory.Exists(row.Backup))
@@ -115,8 +115,8 @@ public sealed class HistoryPage : PageBase
             open.Click += (_, _) => { try { System.Diagnostics.Process.Start("explorer.exe", "\"" + row.Backup + "\"")?.Dispose(); } catch (Exception ex) { Log.Write("Open folder: " + ex.Message); } };
             buttons.Children.Add(open);
         }
-        var hint = ThemeKit.MakeText((regOk || admin || sticky > 0)
-            ? "Puts back the registry entries" + (sticky > 0 ? " and scheduled tasks" : "") + " removed with this uninstall. Files are in the Recycle Bin."
+        var hint = ThemeKit.MakeText((user || admin || tasks > 0)
+            ? "Puts back the registry entries" + (tasks > 0 ? " and scheduled tasks" : "") + " removed with this uninstall. Files are in the Recycle Bin."
             : "There is no registry backup for this uninstall, because nothing was removed from the registry.", 12, ThemeKit.Faint);
         hint.VerticalAlignment = VerticalAlignment.Center;
         buttons.Children.Add(hint);

@@ -35,7 +35,7 @@ public sealed class LockScreen : UserControl
         var logo = MainWindow.Logo(30);
         var wordmark = ThemeKit.MakeText("Sweep", 19, bold: true);
         wordmark.Margin = new Thickness(11, 0, 0, 0);
-        var head = ThemeKit.Line_(0, logo, wordmark);
+        var head = ThemeKit.Inline(0, logo, wordmark);
         wordmark.Margin = new Thickness(11, 0, 0, 0);
         head.Margin = new Thickness(0, 0, 0, 22);
 
@@ -43,7 +43,7 @@ public sealed class LockScreen : UserControl
             head,
             _title,
             _message,
-            ThemeKit.Line_(10, ThemeKit.Search(_key, "MINT-XXXXX-XXXXX-XXXXX-XXXXX-XXXXX", 330), _activate, _buy),
+            ThemeKit.Inline(10, ThemeKit.Search(_key, "MINT-XXXXX-XXXXX-XXXXX-XXXXX-XXXXX", 330), _activate, _buy),
             _note,
             ThemeKit.MakeText("Nothing has been deleted. Your uninstall history and every registry backup Sweep made are kept, and are usable again as soon as a licence is active.", 12, ThemeKit.Faint, wrap: true)), 34);
         card.MaxWidth = 760;

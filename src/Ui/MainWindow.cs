@@ -30,7 +30,7 @@ public sealed class MainWindow : Window
 
         var word = ThemeKit.MakeText("Sweep", 17, bold: true);
         var side = new StackPanel { Margin = new Thickness(14, 18, 14, 18) };
-        var head = ThemeKit.Line_(10, Logo(26), word);
+        var head = ThemeKit.Inline(10, Logo(26), word);
         head.Margin = new Thickness(6, 0, 0, 22);
         side.Children.Add(head);
         foreach (var page in new PageBase[] { new ProgramsPage(), new UninstallPage(), new HistoryPage(), new SettingsPage(), new LicencePage() })

@@ -37,13 +37,13 @@ public sealed class ProgramsPage : PageBase
             v => { _filter = v; Rebuild(); });
 
         var tools = new DockPanel();
-        var right = ThemeKit.Line_(8, refresh, export, _queue);
+        var right = ThemeKit.Inline(8, refresh, export, _queue);
         DockPanel.SetDock(right, Dock.Right);
         tools.Children.Add(right);
         tools.Children.Add(ThemeKit.Search(_search, "Search by name or publisher", 280));
 
-        var choices = ThemeKit.Line_(16, ThemeKit.Line_(8, ThemeKit.MakeText("Sort", 12.5, ThemeKit.Dim), sort),
-                                         ThemeKit.Line_(8, ThemeKit.MakeText("Show", 12.5, ThemeKit.Dim), filter));
+        var choices = ThemeKit.Inline(16, ThemeKit.Inline(8, ThemeKit.MakeText("Sort", 12.5, ThemeKit.Dim), sort),
+                                         ThemeKit.Inline(8, ThemeKit.MakeText("Show", 12.5, ThemeKit.Dim), filter));
         _note.Visibility = Visibility.Collapsed;
         var top = ThemeKit.Stack(12, tools, choices, _note, _count);
         top.Margin = new Thickness(0, 0, 0, 10);
@@ -148,7 +148,7 @@ public sealed class ProgramsPage : PageBase
     private UIElement Row(InstalledApp app)
     {
         var grid = Columns();
-        void put(UIElement e, int col) { if (e is FrameworkElement f) f.VerticalAlignment = VerticalAlignment.Center; Grid.SetColumn(e, col); grid.Children.Add(e); }
+        void Put(UIElement e, int col) { if (e is FrameworkElement f) f.VerticalAlignment = VerticalAlignment.Center; Grid.SetColumn(e, col); grid.Children.Add(e); }
 
         var box = new CheckBox { IsChecked = _ticked.Contains(app.Id), IsEnabled = !app.Self };
         box.Click += (_, _) =>
@@ -156,18 +156,18 @@ public sealed class ProgramsPage : PageBase
             if (box.IsChecked == true) _ticked.Add(app.Id); else _ticked.Remove(app.Id);
             Ticked();
         };
-        put(box, 0);
-        put(IconOf(app, 24), 1);
+        Put(box, 0);
+        Put(IconOf(app, 24), 1);
 
-        var name = ThemeKit.Line_(8, ThemeKit.MakeText(app.Name, 13.5, bold: true));
+        var name = ThemeKit.Inline(8, ThemeKit.MakeText(app.Name, 13.5, bold: true));
         if (app.Warning != "") name.Children.Add(ThemeKit.Chip(app.Warning, ThemeKit.Watch));
         if (app.Broken != "") name.Children.Add(ThemeKit.Chip("Broken", ThemeKit.Bad));
-        put(ThemeKit.Stack(2, name, ThemeKit.MakeText(app.Publisher == "" ? "Unknown publisher" : app.Publisher, 12, ThemeKit.Dim)), 2);
+        Put(ThemeKit.Stack(2, name, ThemeKit.MakeText(app.Publisher == "" ? "Unknown publisher" : app.Publisher, 12, ThemeKit.Dim)), 2);
         var size = ThemeKit.MakeText(Fmt.Size(app.Size) + (app.SizeMeasured ? " *" : ""), 12.5, ThemeKit.Dim);
         if (app.SizeMeasured) size.ToolTip = "Measured from its folder: the program did not record a size.";
-        put(size, 3);
-        put(ThemeKit.MakeText(Fmt.Date(app.Installed), 12.5, ThemeKit.Dim), 4);
-        put(ThemeKit.MakeText(Fmt.Ago(app.LastUsed), 12.5, ThemeKit.Dim), 5);
+        Put(size, 3);
+        Put(ThemeKit.MakeText(Fmt.Date(app.Installed), 12.5, ThemeKit.Dim), 4);
+        Put(ThemeKit.MakeText(Fmt.Ago(app.LastUsed), 12.5, ThemeKit.Dim), 5);
 
         var row = new Border
         {
@@ -187,16 +187,16 @@ public sealed class ProgramsPage : PageBase
             return;
         }
 
-        var stack = ThemeKit.Stack(10, ThemeKit.Line_(10, IconOf(app, 32), ThemeKit.MakeText(app.Name, 15, bold: true, wrap: true)));
-        void fact(string label, string value)
+        var stack = ThemeKit.Stack(10, ThemeKit.Inline(10, IconOf(app, 32), ThemeKit.MakeText(app.Name, 15, bold: true, wrap: true)));
+        void Fact(string label, string value)
         {
             if (value != "") stack.Children.Add(ThemeKit.Stack(1, ThemeKit.MakeText(label, 11.5, ThemeKit.Dim), ThemeKit.MakeText(value, 12.5, wrap: true)));
         }
-        fact("Publisher", app.Publisher);
-        fact("Version", app.Version);
-        fact("Installed for", app.Source);
-        fact("Size", app.Size < 0 ? "" : Fmt.Size(app.Size) + (app.SizeMeasured ? ", measured from its folder" : ""));
-        fact("Location", app.Location + (app.LocationDerived ? "  (worked out from its uninstaller, not recorded)" : ""));
+        Fact("Publisher", app.Publisher);
+        Fact("Version", app.Version);
+        Fact("Installed for", app.Source);
+        Fact("Size", app.Size < 0 ? "" : Fmt.Size(app.Size) + (app.SizeMeasured ? ", measured from its folder" : ""));
+        Fact("Location", app.Location + (app.LocationDerived ? "  (worked out from its uninstaller, not recorded)" : ""));
         if (app.Self)
             stack.Children.Add(ThemeKit.MakeText("This is Sweep itself. Use Windows' Installed apps to remove it.", 12.5, ThemeKit.Dim, wrap: true));
         if (app.Warning != "")
@@ -208,7 +208,7 @@ public sealed class ProgramsPage : PageBase
         {
             var uninstall = new Button { Content = "Uninstall", IsEnabled = !app.UninstallerMissing };
             uninstall.Click += (_, _) => Start([app], false);
-            var buttons = ThemeKit.Line_(8, uninstall);
+            var buttons = ThemeKit.Inline(8, uninstall);
             if (app.UninstallerMissing)
             {
                 var forced = ThemeKit.Ghost("Forced removal");

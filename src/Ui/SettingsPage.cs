@@ -54,7 +54,7 @@ public sealed class SettingsPage : PageBase
                 if (int.TryParse(box.Text.Trim(), out int n) && n >= min && n <= max) SaveChange(x => set(x, n));
                 else box.Text = value.ToString();
             };
-            return ThemeKit.Line_(8, ThemeKit.MakeText(before, 13), box, ThemeKit.MakeText(after, 13, ThemeKit.Dim));
+            return ThemeKit.Inline(8, ThemeKit.MakeText(before, 13), box, ThemeKit.MakeText(after, 13, ThemeKit.Dim));
         }
     }
 
@@ -73,6 +73,6 @@ public sealed class SettingsPage : PageBase
             if (int.TryParse(box.Text.Trim(), out int n) && n >= min && n <= max) SaveChange(x => set(x, n));
             else box.Text = value.ToString();
         };
-        return ThemeKit.Line_(8, ThemeKit.MakeText(before, 13), box, ThemeKit.MakeText(after, 13, ThemeKit.Dim));
+        return ThemeKit.Inline(8, ThemeKit.MakeText(before, 13), box, ThemeKit.MakeText(after, 13, ThemeKit.Dim));
     }
 }

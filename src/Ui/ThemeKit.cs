@@ -57,7 +57,7 @@ public static class ThemeKit
         {
             var c = (Color)ColorConverter.ConvertFromString(dark ? d : l);
             if (shared != null) shared.Color = c;
-            if (Application.Current != null) Application.Current.Resources[key] = B(c);
+            if (Application.Current != null) Application.Current.Resources[key] = Frozen(c);
         }
         ThemeChanged?.Invoke();
     }
@@ -76,7 +76,7 @@ public static class ThemeKit
         catch { return false; }
     }
 
-    private static SolidColorBrush B(Color c)
+    private static SolidColorBrush Frozen(Color c)
     {
         var b = new SolidColorBrush(c);
         b.Freeze();
@@ -86,7 +86,7 @@ public static class ThemeKit
     public static SolidColorBrush Alpha(SolidColorBrush b, byte a)
     {
         var c = b.Color;
-        return B(Color.FromArgb(a, c.R, c.G, c.B));
+        return Frozen(Color.FromArgb(a, c.R, c.G, c.B));
     }
 
     // ---- reusable bits ------------------------------------------------------
@@ -151,7 +151,7 @@ public static class ThemeKit
 
     public static Grid Row(params UIElement[] kids) => Row(14, null, kids);
 
-    public static StackPanel Line_(double gap, params UIElement[] kids)
+    public static StackPanel Inline(double gap, params UIElement[] kids)
     {
         var s = new StackPanel { Orientation = Orientation.Horizontal };
         foreach (var k in kids)
@@ -238,7 +238,7 @@ public static class ThemeKit
         return new Border
         {
             Width = size, Height = size, CornerRadius = new CornerRadius(size / 4.5),
-            Background = B((Color)ColorConverter.ConvertFromString(TileColors[hash % TileColors.Length])),
+            Background = Frozen((Color)ColorConverter.ConvertFromString(TileColors[hash % TileColors.Length])),
             HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center,
             Child = new TextBlock
             {

@@ -40,7 +40,7 @@ public sealed class UninstallPage : PageBase
         var certainMaybe = ThemeKit.Ghost("Tick certain and likely");
         var none = ThemeKit.Ghost("Untick all");
         var keep = ThemeKit.Ghost("Keep everything");
-        var ticks = ThemeKit.Line_(8, certainOnly, certainMaybe, none);
+        var ticks = ThemeKit.Inline(8, certainOnly, certainMaybe, none);
 
         certainOnly.Click += (_, _) => Tick(l => l.Confidence == Conf.Certain);
         certainMaybe.Click += (_, _) => Tick(l => l.Confidence != Conf.Possible);
@@ -49,7 +49,7 @@ public sealed class UninstallPage : PageBase
         _remove.Click += (_, _) => Remove();
 
         var actions = new DockPanel { Margin = new Thickness(0, 6, 0, 0) };
-        var buttons = ThemeKit.Line_(8, keep, _remove);
+        var buttons = ThemeKit.Inline(8, keep, _remove);
         DockPanel.SetDock(buttons, Dock.Right);
         actions.Children.Add(buttons);
         _summary.VerticalAlignment = VerticalAlignment.Center;
@@ -70,7 +70,7 @@ public sealed class UninstallPage : PageBase
         toHistory.Click += (_, _) => ThemeKit.Navigate?.Invoke("History");
         var back = new Button { Content = "Back to the list" };
         back.Click += (_, _) => ThemeKit.Navigate?.Invoke("Programs");
-        _doneCard = ThemeKit.Card(ThemeKit.Stack(10, _doneTitle, _doneText, _doneList, ThemeKit.Line_(8, back, toHistory)), 16);
+        _doneCard = ThemeKit.Card(ThemeKit.Stack(10, _doneTitle, _doneText, _doneList, ThemeKit.Inline(8, back, toHistory)), 16);
 
         // Nothing to do.
         var toPrograms = new Button { Content = "Go to the list", HorizontalAlignment = HorizontalAlignment.Left,
