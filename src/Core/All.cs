@@ -97,7 +97,7 @@ public static class Restore
         var note =
             (row.Items.Any(i => i.Kind == "service" && i.Removed) ? " A restored service starts working again after Windows restarts." : "")
             + (row.Items.Any(i => i.IsFile && i.Removed) ? " Files and folders are not part of this backup; they are in the Recycle Bin." : "");
-        return new ActionResult(ok, string.Join(" ", msgs) + (ok ? note : ""), Cancelled: false);
+        return new ActionResult(ok, string.Join(" ", msgs) + (ok ? note : ""));
     }
 }
 
@@ -110,8 +110,7 @@ public sealed class HistoryDatabase : IDisposable
     public HistoryDatabase()
     {
         Paths.EnsureDataDir();
-        var cs = new SqliteConnectionStringBuilder { DataSource = Paths.DbFile }.ToString();
-        _connection = new SqliteConnection(cs);
+        _connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = Paths.DbFile }.ToString());
         _connection.Open();
         Exec("PRAGMA journal_mode=WAL; PRAGMA synchronous=NORMAL; PRAGMA busy_timeout=5000;");
         // Kind as of the moment of the removal.

@@ -32,7 +32,7 @@ public static class Elevation
 		lock (Gate)
 		{
 			if (Connected) return ActionResult.Done("");
-			if (!Allowed) return ActionResult.Fail("It needs an administrator, and this run was told not to ask for one (--no-admin).", false);
+			if (!Allowed) return ActionResult.Fail("It needs an administrator, and this run was told not to ask for one (--no-admin).");
 			Close();
 			var name = "Sweep-" + Guid.NewGuid().ToString("N");
 			try
@@ -56,7 +56,7 @@ public static class Elevation
 				if (!_pipe.WaitForConnectionAsync().Wait(TimeSpan.FromSeconds(30)))
 				{
 					Close();
-					return ActionResult.Fail("The administrator helper did not respond. Nothing was changed.", false);
+					return ActionResult.Fail("The administrator helper did not respond. Nothing was changed.");
 				}
 				_reader = new StreamReader(_pipe, leaveOpen: true);
 				_writer = new StreamWriter(_pipe, leaveOpen: true) { AutoFlush = true };
@@ -66,7 +66,7 @@ public static class Elevation
 			{
 				Log.Write("Elevation: " + e);
 				Close();
-				return ActionResult.Fail("The administrator helper could not be started: " + e.Message, false);
+				return ActionResult.Fail("The administrator helper could not be started: " + e.Message);
 			}
 		}
 	}
@@ -165,7 +165,7 @@ public static class Elevation
 						// The user's Stop reaches the helper through a named event.
 						if (r.StopEvent != "" && EventWaitHandle.TryOpenExisting(r.StopEvent, out handle))
 							ThreadPool.RegisterWaitForSingleObject(handle, (_, _) => { try { stop.Cancel(); } catch { } }, null, -1, true);
-						var one = Uninstaller.RunLocal(app, r.Silent, stop.Token).Item1;
+						var one = Uninstaller.RunLocal(app, r.Silent, stop.Token).result;
 						return new HelperReply { Ok = one.Ok, Message = one.Message, Cancelled = one.Cancelled };
 					}
 					finally

@@ -10,8 +10,8 @@ namespace Sweep.Core;
 /// </summary>
 public sealed class Job
 {
-    public System.Collections.Generic.List<QueueEntry> Entries { get; }
-    public System.Collections.Generic.List<Leftover> Found { get; private set; }
+    public List<QueueEntry> Entries { get; }
+    public List<Leftover> Found { get; private set; }
     /// <summary>idle, uninstalling, scanning, review, removing, done</summary>
     public string Phase { get; private set; }
     public string Note { get; private set; }
@@ -23,23 +23,23 @@ public sealed class Job
     public bool Busy => Phase is "uninstalling" or "scanning" or "removing";
 
     private HistoryDatabase _db;
-    private System.Threading.CancellationTokenSource _waiting;
+    private CancellationTokenSource _waiting;
 
     public Job(HistoryDatabase db)
     {
         _db = db;
-        Entries = new System.Collections.Generic.List<QueueEntry>();
-        Found = new System.Collections.Generic.List<Leftover>();
+        Entries = new List<QueueEntry>();
+        Found = new List<Leftover>();
         Phase = "idle";
         Note = "";
     }
 
     /// <summary>Raised when a screen should look different</summary>
-    public event System.Action Changed;
+    public event Action Changed;
 
     /// <summary>Built after uninstalling, to be shown as it stands and picked up from; Remove() does the removing when told</summary>
-    public static Job Staged(HistoryDatabase db, System.Collections.Generic.List<QueueEntry> entries,
-        System.Collections.Generic.List<Leftover> found)
+    public static Job Staged(HistoryDatabase db, List<QueueEntry> entries,
+        List<Leftover> found)
     {
         var j = new Job(db) { Found = found, Phase = "review" };
         j.Entries.AddRange(entries);
@@ -70,7 +70,7 @@ public sealed class Job
             {
                 entry.Status = "Running";
                 Changed?.Invoke();
-                using (var cts = new System.Threading.CancellationTokenSource())
+                using (var cts = new CancellationTokenSource())
                 {
                     _waiting = cts;
                     ActionResult ar;
@@ -78,10 +78,10 @@ public sealed class Job
                     {
                         ar = Uninstaller.Run(entry.App, silent, cts.Token);
                     }
-                    catch (System.Exception ex)
+                    catch (Exception ex)
                     {
                         Log.Write($"Uninstall {entry.App.Name}: {ex}");
-                        ar = ActionResult.Fail("Something went wrong: " + ex.Message, false);
+                        ar = ActionResult.Fail("Something went wrong: " + ex.Message);
                     }
                     _waiting = null;
                     entry.Status = ar.Ok ? "Uninstalled" : ar.Cancelled ? "Skipped" : "Not removed";
@@ -110,27 +110,27 @@ public sealed class Job
     }
 
     /// <summary>The leftovers of the removed apps, checked against the apps still installed; one per key</summary>
-    public static System.Collections.Generic.List<Leftover> Scan(System.Collections.Generic.List<InstalledApp> removed)
+    public static List<Leftover> Scan(List<InstalledApp> removed)
     {
-        var gone = new System.Collections.Generic.HashSet<string>(removed.Select(a => a.Id));
+        var gone = new HashSet<string>(removed.Select(a => a.Id));
         var stay = Inventory.Read(false).Where(a => !gone.Contains(a.Id)).ToList();
-        var found = new System.Collections.Generic.Dictionary<string, Leftover>();
+        var found = new Dictionary<string, Leftover>();
         foreach (var app in removed)
             foreach (var l in LeftoverScan.Run(app, stay))
                 found.TryAdd(l.Key, l);
         return found.Values.ToList();
     }
 
-    private static readonly System.Text.RegularExpressions.Regex NotPlain = new(@"[^A-Za-z0-9]+");
+    private static readonly Regex NotPlain = new(@"[^A-Za-z0-9]+");
 
     /// <summary>A new backup folder named after the time and the app</summary>
     private static string BackupFolder(string app)
     {
         string s = NotPlain.Replace(app, "-").Trim('-');
         if (s.Length > 40) s = s[..40];
-        var d = Path.Combine(Paths.BackupDir, $"{System.DateTime.Now:yyyyMMdd-HHmmss}-{s}");
+        var d = Path.Combine(Paths.BackupDir, $"{DateTime.Now:yyyyMMdd-HHmmss}-{s}");
         for (int n = 2; Directory.Exists(d); n++)
-            d = Path.Combine(Paths.BackupDir, $"{System.DateTime.Now:yyyyMMdd-HHmmss}-{s}-{n}");
+            d = Path.Combine(Paths.BackupDir, $"{DateTime.Now:yyyyMMdd-HHmmss}-{s}-{n}");
         return d;
     }
 
@@ -195,7 +195,7 @@ public sealed class Job
                     }
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Log.Write($"Removing leftovers of {e.App.Name}: {ex}");
                 foreach (var f in files.Where(l => l.Outcome == "")) f.Outcome = "Not removed: " + ex.Message;

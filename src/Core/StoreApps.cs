@@ -14,7 +14,7 @@ namespace Sweep.Core;
 public static class StoreApps
 {
     // Store packages that belong to Windows itself; these are marked as hidden by Windows.
-    static readonly HashSet<string> SystemApps = new(System.StringComparer.OrdinalIgnoreCase)
+    static readonly HashSet<string> SystemApps = new(StringComparer.OrdinalIgnoreCase)
     {
         "Microsoft.DesktopAppInstaller",
         "Microsoft.GetHelp",
@@ -43,7 +43,7 @@ public static class StoreApps
                 if (package.SignatureKind == PackageSignatureKind.System) continue;
                 string name = "";
                 try { name = package.DisplayName ?? ""; } catch { }
-                if (name == "" || name.StartsWith("ms-resource:", System.StringComparison.OrdinalIgnoreCase)) continue;
+                if (name == "" || name.StartsWith("ms-resource:", StringComparison.OrdinalIgnoreCase)) continue;
 
                 var version = package.Id.Version;
                 var app = new InstalledApp
@@ -75,7 +75,7 @@ public static class StoreApps
                 }
                 list.Add(app);
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 Log.Write("Store app: " + e.Message);
             }
@@ -93,7 +93,7 @@ public static class StoreApps
             var xml = XDocument.Load(path);
             bool hidden = xml.Descendants().Any(e =>
                 e.Name.LocalName == "AllowExternalContent"
-                && e.Value.Trim().Equals("true", System.StringComparison.OrdinalIgnoreCase));
+                && e.Value.Trim().Equals("true", StringComparison.OrdinalIgnoreCase));
             // A package can carry several applications. Only single app packages are read.
             var apps = xml.Descendants().Where(e => e.Name.LocalName == "Application").ToList();
             if (apps.Count != 1) return ("", hidden);
@@ -111,7 +111,7 @@ public static class StoreApps
     // that declared it and then tried through Windows indirection.
     static string Resource(InstalledApp app, string value)
     {
-        if (!value.StartsWith("ms-resource:", System.StringComparison.OrdinalIgnoreCase)) return value;
+        if (!value.StartsWith("ms-resource:", StringComparison.OrdinalIgnoreCase)) return value;
         string body = value["ms-resource:".Length..];
 
         // Forms after "ms-resource:":
@@ -137,7 +137,7 @@ public static class StoreApps
     // The manifest names the logo generically, for example Assets/Images/Square150x150Logo.png,
     // while the real files carry scale markers. The 100% scale file is tried first, then the
     // smallest of whatever is there. Returns the full path, or "" when nothing is on disk.
-    static string Logo(System.Uri logo)
+    static string Logo(Uri logo)
     {
         if (logo == null || !logo.IsFile) return "";
         string path = logo.LocalPath;
@@ -147,7 +147,7 @@ public static class StoreApps
         string stem = Path.GetFileNameWithoutExtension(path);
         string ext = Path.GetExtension(path);
         var found = Directory.EnumerateFiles(dir, stem + ".*" + ext).ToList();
-        return found.FirstOrDefault(f => f.Contains("scale-100", System.StringComparison.OrdinalIgnoreCase))
+        return found.FirstOrDefault(f => f.Contains("scale-100", StringComparison.OrdinalIgnoreCase))
             ?? found.OrderBy(f => new FileInfo(f).Length).FirstOrDefault() ?? "";
     }
 
@@ -164,11 +164,11 @@ public static class StoreApps
             var result = new PackageManager().RemovePackageAsync(fullName).AsTask().GetAwaiter().GetResult();
             return result.ExtendedErrorCode == null || result.ExtendedErrorCode.HResult == 0
                 ? ActionResult.Done("Windows removed the app.")
-                : ActionResult.Fail($"Windows could not remove the app: {result.ErrorText} (0x{result.ExtendedErrorCode.HResult:X8})", false);
+                : ActionResult.Fail($"Windows could not remove the app: {result.ErrorText} (0x{result.ExtendedErrorCode.HResult:X8})");
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
-            return ActionResult.Fail("Windows could not remove the app: " + e.Message, false);
+            return ActionResult.Fail("Windows could not remove the app: " + e.Message);
         }
     }
 }

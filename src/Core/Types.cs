@@ -59,7 +59,7 @@ namespace Sweep.Core
         public bool UninstallerMissing { get; set; }
 
         [JsonIgnore]
-        public string RegistryPath => Kind == AppKind.Store ? "" : $@"{this.Hive}\{Inventory.UninstallPath(this.Wow)}\{this.KeyName}";
+        public string RegistryPath => Kind == AppKind.Store ? "" : $@"{Hive}\{Inventory.UninstallPath(Wow)}\{KeyName}";
 
         [JsonIgnore]
         public string Source => Kind == AppKind.Store ? "Microsoft Store app" : Hive == "HKCU" ? "This user only" : Wow ? "All users (32-bit)" : "All users";

@@ -43,7 +43,7 @@ public static class Uninstaller
         if (silent && app.QuietUninstallString != "")
         {
             string line = Environment.ExpandEnvironmentVariables(app.QuietUninstallString);
-            return new Plan(line, true, Dir(Cmd.Split(line).Item1));
+            return new Plan(line, true, Dir(Cmd.Split(line).Program));
         }
 
         var (exe, arg) = Cmd.Split(app.UninstallString);
@@ -84,10 +84,10 @@ public static class Uninstaller
     // the caller then hands to the elevated helper.
     public static (ActionResult result, bool needsAdmin) RunLocal(InstalledApp app, bool silent, CancellationToken stop)
     {
-        if (app.Self) return (ActionResult.Fail("Sweep does not uninstall itself. Use Windows' Installed apps for that.", false), false);
+        if (app.Self) return (ActionResult.Fail("Sweep does not uninstall itself. Use Windows' Installed apps for that."), false);
         if (app.Kind == AppKind.Store) return (StoreApps.Remove(app.PackageFullName), false);
         if (app.UninstallerMissing)
-            return (ActionResult.Fail("Its uninstaller is missing. Use forced removal instead.", false), false);
+            return (ActionResult.Fail("Its uninstaller is missing. Use forced removal instead."), false);
 
         // When the silent instruction fails, the normal one is tried once, so this loop never
         // runs twice with the same command line. A silent run is waited on for at most 20
@@ -104,11 +104,11 @@ public static class Uninstaller
             }
             catch (System.ComponentModel.Win32Exception e) when (e.NativeErrorCode == 740)
             {
-                return (ActionResult.Fail("Its uninstaller needs an administrator.", false), true);
+                return (ActionResult.Fail("Its uninstaller needs an administrator."), true);
             }
             catch (System.ComponentModel.Win32Exception e)
             {
-                return (ActionResult.Fail("Its uninstaller could not be started: " + e.Message, false), false);
+                return (ActionResult.Fail("Its uninstaller could not be started: " + e.Message), false);
             }
 
             if (GoneSoon(app, run.StoppedWaiting ? 0 : 4))
@@ -131,7 +131,7 @@ public static class Uninstaller
             plan = retry;
         }
 
-        return (ActionResult.Fail($"Its uninstaller ended (code {run.ExitCode}) but the program is still registered: it was cancelled or did not finish. Nothing else was touched.", false), false);
+        return (ActionResult.Fail($"Its uninstaller ended (code {run.ExitCode}) but the program is still registered: it was cancelled or did not finish. Nothing else was touched."), false);
     }
 
     public static ActionResult Run(InstalledApp app, bool silent, CancellationToken stop)
@@ -142,7 +142,7 @@ public static class Uninstaller
             if (!needsAdmin) return r;
         }
 
-        string eventName = @"Local\Sweep-stop-" + System.Guid.NewGuid().ToString("N");
+        string eventName = @"Local\Sweep-stop-" + Guid.NewGuid().ToString("N");
         using var go = new EventWaitHandle(false, EventResetMode.ManualReset, eventName);
         var link = stop.Register(() => { try { go.Set(); } catch { } });
         try

@@ -19,7 +19,7 @@ public sealed class LicencePage : PageBase
 
         _keyPanel = ThemeKit.Stack(12,
             ThemeKit.MakeText("Enter the licence key from your purchase email to unlock everything on this PC.",
-                  13d, ThemeKit.Dim, false, true),
+                  13, ThemeKit.Dim, wrap: true),
             Line(_key, _activate, _buy));
 
         _ownerPanel = ThemeKit.Stack(0,
@@ -49,8 +49,7 @@ public sealed class LicencePage : PageBase
                 ["History, and restoring a registry backup", "No", "Yes"],
                 ["Export of the installed-programs list to CSV", "No", "Yes"],
             ],
-            (_, c) => c is 0 ? ThemeKit.Fg : c is 2 ? ThemeKit.Good : ThemeKit.Dim,
-            "Nothing to show yet.", false);
+            (_, c) => c is 0 ? ThemeKit.Fg : c is 2 ? ThemeKit.Good : ThemeKit.Dim);
 
         Content = ThemeKit.Stack(14,
             ThemeKit.Card(ThemeKit.Stack(8, _state, _message, _detail)),
@@ -62,7 +61,7 @@ public sealed class LicencePage : PageBase
                           "in the following 12 months. The version you have keeps working after that. " +
                           "Your history and registry backups from the trial are kept, so they are there " +
                           "when you decide.",
-                          12d, ThemeKit.Faint, false, true))),
+                          12, ThemeKit.Faint, wrap: true))),
             ThemeKit.Titled("Updates",
                 ThemeKit.Stack(12, _updateText, Line(_updateCheck, _install))));
 
@@ -83,8 +82,7 @@ public sealed class LicencePage : PageBase
 
     private static Button Btn(string text)
     {
-        var button = new Button { Content = text, Margin = new Thickness(0, 0, 10, 0) };
-        return button;
+        return new Button { Content = text, Margin = new Thickness(0, 0, 10, 0) };
     }
 
     private static StackPanel Line(params UIElement[] kids)
@@ -130,10 +128,10 @@ public sealed class LicencePage : PageBase
         _message.Text = status.State switch
         {
             LicenceState.Trial =>
-                $"Everything is unlocked during the trial. After it ends, Sweep stops working until a " +
-                $"licence key is entered: it opens only a screen that asks for one.",
+                "Everything is unlocked during the trial. After it ends, Sweep stops working until a " +
+                "licence key is entered: it opens only a screen that asks for one.",
             LicenceState.GraceEnded =>
-                $"The trial has ended. Enter a licence key to carry on; your history and backups are still here.",
+                "The trial has ended. Enter a licence key to carry on; your history and backups are still here.",
             _ => status.Message,
         };
 
@@ -144,7 +142,7 @@ public sealed class LicencePage : PageBase
             notes.Add($"Covers versions released until {licence.UpdatesUntil:d MMM yyyy}.");
             notes.Add(licence.OfflineUntil == null
                 ? "Works without reaching the licence server indefinitely."
-                : $"Works without reaching the licence server until " +
+                : "Works without reaching the licence server until " +
                   $"{licence.OfflineUntil.Value.LocalDateTime:d MMM yyyy}; " +
                   "it re-checks by itself when it can.");
         }

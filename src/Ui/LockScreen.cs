@@ -34,7 +34,6 @@ public sealed class LockScreen : UserControl
 
         var logo = MainWindow.Logo(30);
         var wordmark = ThemeKit.MakeText("Sweep", 19, bold: true);
-        wordmark.Margin = new Thickness(11, 0, 0, 0);
         var head = ThemeKit.Inline(0, logo, wordmark);
         wordmark.Margin = new Thickness(11, 0, 0, 0);
         head.Margin = new Thickness(0, 0, 0, 22);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Principal;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -358,9 +357,8 @@ public sealed class Table : Grid
             RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             for (var c = 0; c < _cols.Length && c < rows[r].Length; c++)
             {
-                var size = 12.5;
                 var fg = color?.Invoke(r, c) ?? (c == 0 ? ThemeKit.Fg : ThemeKit.Dim);
-                Add(ThemeKit.MakeText(rows[r][c], size, fg, bold: false, wrap: wrap), r + 1, c, 7, 0);
+                Add(ThemeKit.MakeText(rows[r][c], 12.5, fg, wrap: wrap), r + 1, c, 7, 0);
             }
         }
     }

@@ -225,7 +225,7 @@ public sealed class UninstallPage : PageBase
 
         var why = it.Reason + (several ? "  ·  " + it.App : "") +
                   (it.Admin ? "  ·  needs an administrator" : "");
-        var left = ThemeKit.Stack(2, ThemeKit.MakeText(it.Shown, 12.5, bold: false, wrap: true),
+        var left = ThemeKit.Stack(2, ThemeKit.MakeText(it.Shown, 12.5, wrap: true),
                                 ThemeKit.MakeText(why, 12, ThemeKit.Dim, wrap: true));
         row.Children.Add(left);
         return row;
@@ -300,7 +300,7 @@ public sealed class UninstallPage : PageBase
 
         _doneList.Children.Clear();
         foreach (var l in ticked.Where(l => !l.Removed && l.Outcome != ""))
-            _doneList.Children.Add(ThemeKit.Stack(1, ThemeKit.MakeText(l.Shown, 12.5, bold: false, wrap: true),
+            _doneList.Children.Add(ThemeKit.Stack(1, ThemeKit.MakeText(l.Shown, 12.5, wrap: true),
                                                 ThemeKit.MakeText(l.Outcome, 12, ThemeKit.Bad, wrap: true)));
     }
 }
