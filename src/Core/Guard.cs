@@ -39,10 +39,10 @@ public static partial class Guard
     /// <summary>The data folders searched for leftovers, with the group each is shown under.</summary>
     public static readonly (string Root, string Group)[] DataRoots =
     {
-        (Local, "App data"),
-        (LocalLow, "App data"),
-        (Roaming, "App data"),
-        (ProgramData, "Program data"),
+        (Local, Groups.AppData),
+        (LocalLow, Groups.AppData),
+        (Roaming, Groups.AppData),
+        (ProgramData, Groups.ProgramData),
     };
 
     /// <summary>The Start Menu's program folders, for the current user and for everyone.</summary>
@@ -371,7 +371,7 @@ public static partial class Guard
     /// </summary>
     public static string? Refusal(Leftover it) => it.Kind switch
     {
-        "folder" => FolderRefusal(it.Path, installFolder: it.Group == "Install folder"),
+        "folder" => FolderRefusal(it.Path, installFolder: it.Group == Groups.Install),
         "file" => FileRefusal(it.Path),
         "regkey" or "regvalue" => RegistryRefusal(it.Path, it.Kind, it.ValueName),
         "task" => it.Path.StartsWith('\\') && !it.Path.StartsWith(@"\Microsoft\", StringComparison.OrdinalIgnoreCase)

@@ -245,7 +245,7 @@ public sealed class LeftoverScan
         // is never certain, wherever it sits.
         if (_app.LocationDerived)
         {
-            Add("folder", "Install folder", _loc, named && known ? Conf.Likely : Conf.Possible,
+            Add("folder", Groups.Install, _loc, named && known ? Conf.Likely : Conf.Possible,
                 "The folder the program's uninstaller was in. Its uninstall entry named no install folder, so this is worked out, not recorded." + note);
         }
         else if (IsPublisher(Path.GetFileName(_loc)) && _publisherShared)
@@ -256,12 +256,12 @@ public sealed class LeftoverScan
         {
             if (!known)
             {
-                Add("folder", "Install folder", _loc, Conf.Possible,
+                Add("folder", Groups.Install, _loc, Conf.Possible,
                     "The install folder recorded in the program's own uninstall entry. It is outside Program Files and AppData, in a place where programs often keep your own work beside themselves (projects, sites, saved games), so look inside before ticking it." + note);
             }
             else
             {
-                Add("folder", "Install folder", _loc, Conf.Certain,
+                Add("folder", Groups.Install, _loc, Conf.Certain,
                     "The install folder recorded in the program's own uninstall entry." + note);
             }
         }
@@ -270,7 +270,7 @@ public sealed class LeftoverScan
         if (parent != null && IsPublisher(Path.GetFileName(parent)) && !_publisherShared && Directory.Exists(parent) &&
             Directory.EnumerateFileSystemEntries(parent).All(e => e.Equals(_loc, StringComparison.OrdinalIgnoreCase)))
         {
-            Add("folder", "Install folder", parent, Conf.Likely,
+            Add("folder", Groups.Install, parent, Conf.Likely,
                 "The publisher's folder around the install folder. It holds nothing else, and no other program from " + _app.Publisher + " is installed.");
         }
     }
@@ -337,7 +337,7 @@ public sealed class LeftoverScan
         var path = Path.Combine(Guard.Local, "Packages", _app.PackageFamily);
         if (_app.PackageFamily != "" && Directory.Exists(path))
         {
-            Add("folder", "App data", path, Conf.Certain,
+            Add("folder", Groups.AppData, path, Conf.Certain,
                 "The Store app's own data folder, named after its package. Windows normally removes it with the app.");
         }
     }
@@ -410,7 +410,7 @@ public sealed class LeftoverScan
                 var files = Directory.EnumerateFiles(dir, "*", options).Where(f => !Path.GetFileName(f).Equals("desktop.ini", StringComparison.OrdinalIgnoreCase)).ToList();
                 if (files.Count > 0 && files.All(matched.ContainsKey))
                 {
-                    Add("folder", "Shortcuts", dir, files.Max(f => matched[f].Conf), "A Start Menu folder that holds only this program's shortcuts.");
+                    Add("folder", Groups.Shortcuts, dir, files.Max(f => matched[f].Conf), "A Start Menu folder that holds only this program's shortcuts.");
                     done.Add(dir);
                     foreach (var f in files)
                     {
@@ -420,7 +420,7 @@ public sealed class LeftoverScan
                 else if (files.Count == 0 && !Directory.EnumerateDirectories(dir).Any() &&
                          NameMatch(Path.GetFileName(dir), "Start Menu folder") is var (c, r) && c == Conf.Likely)
                 {
-                    Add("folder", "Shortcuts", dir, Conf.Likely, r + " It is empty.");
+                    Add("folder", Groups.Shortcuts, dir, Conf.Likely, r + " It is empty.");
                     done.Add(dir);
                 }
             }
@@ -428,7 +428,7 @@ public sealed class LeftoverScan
 
         foreach (var (file, (conf, reason)) in matched)
         {
-            Add("file", "Shortcuts", file, conf, reason);
+            Add("file", Groups.Shortcuts, file, conf, reason);
         }
     }
 
@@ -436,7 +436,7 @@ public sealed class LeftoverScan
     {
         if (Inventory.StillInstalled(_app))
         {
-            Add("regkey", "Registry", _app.RegistryPath, Conf.Certain, "The program's own entry in Windows' list of installed programs.");
+            Add("regkey", Groups.Registry, _app.RegistryPath, Conf.Certain, "The program's own entry in Windows' list of installed programs.");
         }
     }
 
@@ -482,7 +482,7 @@ public sealed class LeftoverScan
                 var full = $"{hive}\\{path}\\{name}";
                 if (NameMatch(name, "registry key") is var (conf, reason))
                 {
-                    Add("regkey", "Registry", full, conf, reason);
+                    Add("regkey", Groups.Registry, full, conf, reason);
                 }
                 else if (IsPublisher(name))
                 {
@@ -497,14 +497,14 @@ public sealed class LeftoverScan
                     {
                         if (NameMatch(sub, "registry key", true) is var (c, r))
                         {
-                            Add("regkey", "Registry", full + "\\" + sub, c, r + " It is inside the publisher's key \"" + name + "\".");
+                            Add("regkey", Groups.Registry, full + "\\" + sub, c, r + " It is inside the publisher's key \"" + name + "\".");
                             deeper = true;
                         }
                     }
 
                     if (!_publisherShared)
                     {
-                        Add("regkey", "Registry", full, Conf.Possible,
+                        Add("regkey", Groups.Registry, full, Conf.Possible,
                             $"The registry key is named after the publisher (\"{name}\"). No other program from {_app.Publisher} is installed" +
                             (deeper ? "." : ", but it does not name the program itself."));
                     }
@@ -545,7 +545,7 @@ public sealed class LeftoverScan
                 var value = Default(sub);
                 if (InInstallFolder(value))
                 {
-                    Add("regkey", "Registry", $"{hive}\\{full}\\{exe}", Conf.Certain,
+                    Add("regkey", Groups.Registry, $"{hive}\\{full}\\{exe}", Conf.Certain,
                         $"Tells Windows where to find {exe}: in the removed install folder ({value.Trim('"')}).");
                 }
             }
@@ -579,7 +579,7 @@ public sealed class LeftoverScan
                         continue;
                     }
 
-                    Add("regvalue", "Startup entries", $"{hive}\\{full}", Conf.Certain,
+                    Add("regvalue", Groups.Startup, $"{hive}\\{full}", Conf.Certain,
                         "Starts with Windows and runs from the removed install folder: " + data, value);
 
                     // Task Manager's record of whether it was switched off, in a well-known folder under the same hive.
@@ -588,7 +588,7 @@ public sealed class LeftoverScan
                     using var sa = root.OpenSubKey(approved);
                     if (run == "Run" && sa?.GetValue(value) != null)
                     {
-                        Add("regvalue", "Startup entries", $"{hive}\\{approved}", Conf.Certain,
+                        Add("regvalue", Groups.Startup, $"{hive}\\{approved}", Conf.Certain,
                             "Task Manager's on/off switch for the start-up entry \"" + value + "\" above.", value);
                     }
                 }
@@ -629,7 +629,7 @@ public sealed class LeftoverScan
                         string arguments = (string)action.Arguments ?? "";
                         if (InInstallFolder(program) || FromInstallFolder("\"" + program + "\" " + arguments))
                         {
-                            Add("task", "Scheduled tasks", (string)task.Path, Conf.Certain,
+                            Add("task", Groups.Tasks, (string)task.Path, Conf.Certain,
                                 "Runs a program from the removed install folder: " + program);
                             break;
                         }
@@ -677,7 +677,7 @@ public sealed class LeftoverScan
             var image = key.GetValue("ImagePath") as string ?? "";
             if (FromInstallFolder(image))
             {
-                Add("service", "Services", name, Conf.Certain, "A Windows service that runs from the removed install folder: " + image);
+                Add("service", Groups.Services, name, Conf.Certain, "A Windows service that runs from the removed install folder: " + image);
             }
         }
     }
@@ -742,7 +742,7 @@ public sealed class LeftoverScan
                     continue;
                 }
 
-                Add("regkey", "File associations", $"{hive}\\{path}\\{type}", Conf.Certain,
+                Add("regkey", Groups.Associations, $"{hive}\\{path}\\{type}", Conf.Certain,
                     "The file type \"" + type + "\": everything it opens with is in the removed install folder.");
                 removed.Add(type);
             }
@@ -755,7 +755,7 @@ public sealed class LeftoverScan
                     using var key = Open(apps, exe);
                     if (AllCommandsOurs(key))
                     {
-                        Add("regkey", "File associations", $"{hive}\\{path}\\Applications\\{exe}", Conf.Certain,
+                        Add("regkey", Groups.Associations, $"{hive}\\{path}\\Applications\\{exe}", Conf.Certain,
                             "The \"Open with\" entry for " + exe + ", which is in the removed install folder.");
                     }
                 }
@@ -779,7 +779,7 @@ public sealed class LeftoverScan
                 {
                     if (removed.Contains(value))
                     {
-                        Add("regvalue", "File associations", $"{hive}\\{path}\\{ext}\\OpenWithProgids", Conf.Likely,
+                        Add("regvalue", Groups.Associations, $"{hive}\\{path}\\{ext}\\OpenWithProgids", Conf.Likely,
                             $"Offers the file type \"{value}\" for {ext} files, and that file type is listed above for removal.", value);
                     }
                 }
@@ -815,7 +815,7 @@ public sealed class LeftoverScan
                             var data = Default(command);
                             if (FromInstallFolder(data))
                             {
-                                Add("regkey", "Context menu", $@"{hive}\{path}\{here}\shell\{verb}", Conf.Certain,
+                                Add("regkey", Groups.ContextMenu, $@"{hive}\{path}\{here}\shell\{verb}", Conf.Certain,
                                     "A right-click menu entry that runs from the removed install folder: " + data);
                             }
                         }
@@ -848,12 +848,12 @@ public sealed class LeftoverScan
                         continue;
                     }
 
-                    Add("regkey", "Context menu", $@"{hive}\{path}\{here}\shellex\ContextMenuHandlers\{entry}", Conf.Certain,
+                    Add("regkey", Groups.ContextMenu, $@"{hive}\{path}\{here}\shellex\ContextMenuHandlers\{entry}", Conf.Certain,
                         "A right-click menu extension whose library is in the removed install folder (" + servers[0].File + ").");
 
                     foreach (var (key, file) in servers)
                     {
-                        Add("regkey", "Context menu", key, Conf.Certain,
+                        Add("regkey", Groups.ContextMenu, key, Conf.Certain,
                             "The component behind that menu extension; its library is in the removed install folder (" + file + ").");
                     }
                 }
@@ -896,7 +896,7 @@ public sealed class LeftoverScan
 
                 if (file != "")
                 {
-                    Add("regkey", "Registry", $@"{hive}\{path}\{clsid}", Conf.Certain,
+                    Add("regkey", Groups.Registry, $@"{hive}\{path}\{clsid}", Conf.Certain,
                         "A registered component whose file is in the removed install folder (" + file + ").");
                     removed.Add(clsid);
                 }
@@ -923,7 +923,7 @@ public sealed class LeftoverScan
             {
                 if (removed.Contains(value))
                 {
-                    Add("regvalue", "Registry", $@"{hive}\{key}", Conf.Certain,
+                    Add("regvalue", Groups.Registry, $@"{hive}\{key}", Conf.Certain,
                         $"Lists the preview handler \"{handlers.GetValue(value)}\", a component that is listed above for removal.", value);
                 }
             }
@@ -951,7 +951,7 @@ public sealed class LeftoverScan
                     using var sub = Open(shellex, entry);
                     if (removed.Contains(Default(sub).Trim()))
                     {
-                        Add("regkey", "File associations", $@"{hive}\{path}\{type}\shellex\{entry}", Conf.Certain,
+                        Add("regkey", Groups.Associations, $@"{hive}\{path}\{type}\shellex\{entry}", Conf.Certain,
                             "Ties " + type + " files to a component that is listed above for removal.");
                     }
                 }
@@ -984,7 +984,7 @@ public sealed class LeftoverScan
                 var full = hive + "\\" + cap.TrimStart('\\');
                 if (keys.Any(k => Paths.Inside(full, k)))
                 {
-                    Add("regvalue", "Registry", $"{hive}\\{reg}", Conf.Likely,
+                    Add("regvalue", Groups.Registry, $"{hive}\\{reg}", Conf.Likely,
                         $"Registers \"{value}\" with Windows by pointing at {cap}, a key that is listed here for removal.", value);
                 }
             }
@@ -994,7 +994,7 @@ public sealed class LeftoverScan
     private List<(string Key, string File)> Component(string clsid)
     {
         var found = new List<(string, string)>();
-        foreach (var (hive, path) in new[] { ("HKCU", @"Software\Classes\CLSID"), ("HKLM", @"SOFTWARE\Classes\CLSID"), ("HKLM", @"SOFTWARE\Classes\WOW6432Node\CLSID") })
+        foreach (var (hive, path) in ComponentRoots)
         {
             var root = Inventory.Base(hive);
             using var key = root.OpenSubKey($@"{path}\{clsid}\InprocServer32");

@@ -117,7 +117,7 @@ public static partial class Native
         IntPtr cls, IntPtr clsLen, IntPtr reserved, IntPtr subKeys, IntPtr maxSubKey, IntPtr maxClass,
         IntPtr values, IntPtr maxValueName, IntPtr maxValue, IntPtr security, out long lastWrite);
 
-    /// <summary>The button's age, where the key has one.</summary>
+    /// <summary>When the key was last written, where Windows records it.</summary>
     public static DateTime? LastWrite(RegistryKey key)
     {
         try

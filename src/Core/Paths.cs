@@ -28,8 +28,8 @@ public static class Paths
     public static string LogFile => Path.Combine(DataDir, "sweep.log");
     public static string LicenceDir => Path.Combine(DataDir, "Licence");
 
-    /// <summary>Registry backups taken before anything under SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall
-    /// is removed, so a button that was taken by mistake can be put back.</summary>
+    /// <summary>Registry backups taken before anything in the registry is removed, so an entry that was taken
+    /// by mistake can be put back.</summary>
     public static string BackupDir => Path.Combine(DataDir, "Backups");
     public static void EnsureDataDir() => Directory.CreateDirectory(DataDir);
 

@@ -31,11 +31,11 @@ public sealed class UninstallPage : PageBase
         _stop.Click += (_, _) => App.Job?.StopWaiting();
         _stop.HorizontalAlignment = HorizontalAlignment.Left;
 
-        // Phase 1: the queue.
+        // The queue.
         _queueCard = ThemeKit.Card(ThemeKit.Stack(10,
             _phase, _phaseNote, _queue, _stop), 16);
 
-        // Phase 2: the review.
+        // The review.
         var certainOnly = ThemeKit.Ghost("Tick certain only");
         var certainMaybe = ThemeKit.Ghost("Tick certain and likely");
         var none = ThemeKit.Ghost("Untick all");
@@ -65,7 +65,7 @@ public sealed class UninstallPage : PageBase
                  12.5, ThemeKit.Dim, wrap: true),
             ticks, _review, _point, _note, actions), 16);
 
-        // Phase 3.
+        // The result.
         var toHistory = ThemeKit.Ghost("Open History");
         toHistory.Click += (_, _) => ThemeKit.Navigate?.Invoke("History");
         var back = new Button { Content = "Back to the list" };
