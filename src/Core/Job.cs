@@ -23,7 +23,7 @@ public sealed class Job
     public bool Busy => Phase is "uninstalling" or "scanning" or "removing";
 
     private HistoryDatabase _db;
-    private CancellationTokenSource _waiting;
+    private CancellationTokenSource? _waiting;
 
     public Job(HistoryDatabase db)
     {
@@ -35,7 +35,7 @@ public sealed class Job
     }
 
     /// <summary>Raised when a screen should look different</summary>
-    public event Action Changed;
+    public event Action? Changed;
 
     /// <summary>Built after uninstalling, to be shown as it stands and picked up from; Remove() does the removing when told</summary>
     public static Job Staged(HistoryDatabase db, List<QueueEntry> entries,

@@ -513,7 +513,7 @@ public sealed class LeftoverScan
         }
     }
 
-    private static RegistryKey Open(RegistryKey parent, string name)
+    private static RegistryKey? Open(RegistryKey parent, string name)
     {
         try
         {
@@ -525,7 +525,7 @@ public sealed class LeftoverScan
         }
     }
 
-    private static string Default(RegistryKey key) => key?.GetValue(null) as string ?? "";
+    private static string Default(RegistryKey? key) => key?.GetValue(null) as string ?? "";
 
     private void AppPaths()
     {
@@ -682,7 +682,7 @@ public sealed class LeftoverScan
         }
     }
 
-    private bool AllCommandsOurs(RegistryKey typeKey)
+    private bool AllCommandsOurs(RegistryKey? typeKey)
     {
         using var shell = typeKey?.OpenSubKey("shell");
         if (shell == null)

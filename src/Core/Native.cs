@@ -133,7 +133,7 @@ public static partial class Native
     /// it cannot be resolved.</summary>
     public static string Indirect(string text)
     {
-        if (text.StartsWith('@') == false) return text;
+        if (!text.StartsWith('@')) return text;
         StringBuilder sb = new(1024);
         try { return SHLoadIndirectString(text, sb, sb.Capacity, IntPtr.Zero) == 0 ? sb.ToString() : ""; }
         catch { return ""; }
@@ -212,7 +212,7 @@ public static partial class Native
     /// true, at most five more seconds are given.  Cancellation or <paramref name="limit"/> stops the wait.
     /// Throws when the process cannot be created.
     /// </summary>
-    public static RunResult? RunAndWait(string commandLine, string? workDir, Func<bool> finished,
+    public static RunResult RunAndWait(string commandLine, string? workDir, Func<bool> finished,
                                         CancellationToken stop, TimeSpan? limit = null)
     {
         STARTUPINFO si = new() { cb = Marshal.SizeOf<STARTUPINFO>() };
@@ -233,8 +233,7 @@ public static partial class Native
             while (WaitForSingleObject(pi.hProcess, 300) != 0)
                 if (Over()) return new RunResult(-1, true);
             // The root has exited; processes it started may still be running in the JOB.
-            uint root;
-            GetExitCodeProcess(pi.hProcess, out root);
+            GetExitCodeProcess(pi.hProcess, out uint root);
             DateTime? rootExited = null;
             while (inJob && QueryInformationJobObject(job, 1, out JOB_ACCOUNTING acct,
                               Marshal.SizeOf<JOB_ACCOUNTING>(), IntPtr.Zero) && acct.ActiveProcesses > 0)
