@@ -92,7 +92,7 @@ public static partial class Native
             shell = new ShellLink();
             ((IPersistFile)shell).Load(lnk, 0);
             StringBuilder path = new(1024);
-            ((IShellLinkW)shell).GetPath(path, path.Capacity, IntPtr.Zero, 0x4 /*SLGP_UNCPRIORITY*/);
+            ((IShellLinkW)shell).GetPath(path, path.Capacity, IntPtr.Zero, 0x4 /*SLGP_RAWPATH*/);
             return Environment.ExpandEnvironmentVariables(path.ToString());
         }
         catch { return null; }
@@ -184,7 +184,7 @@ public static partial class Native
             if (!h.IsInvalid) return true;
             string? dir = Path.GetDirectoryName(path);
             if (dir == null || !Directory.Exists(dir)) return false;
-            using SafeFileHandle p = CreateFileW(dir, 0x40 /*FILE_DELETE_CHILD*/, 7, IntPtr.Zero, 3, 0x02000000, IntPtr.Zero);
+            using SafeFileHandle p = CreateFileW(dir, 0x40 /*FILE_DELETE_CHILD*/, 7, IntPtr.Zero, 3, 0x2000000 /*BACKUP_SEMANTICS*/, IntPtr.Zero);
             return !p.IsInvalid;
         }
         catch { return false; }
