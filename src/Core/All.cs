@@ -291,8 +291,6 @@ public static class Demo
         return Job.Staged(db, queue, Found());
     }
 
-    // ---------- the program's own pages ----------
-
     /// <summary>Finished removals, for the history page.</summary>
     public static List<HistoryRow> History()
     {
