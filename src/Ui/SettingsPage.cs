@@ -51,7 +51,7 @@ public sealed class SettingsPage : PageBase
             var box = new TextBox { Width = 64, Text = value.ToString() };
             box.LostFocus += (_, _) =>
             {
-                if (int.TryParse(box.Text.Trim(), out int n) && n >= min && n <= max) SaveChange(x => set(x, n));
+                if (int.TryParse(box.Text.Trim(), out int n) && n >= min && n <= max) { value = n; SaveChange(x => set(x, n)); }
                 else box.Text = value.ToString();
             };
             return ThemeKit.Inline(8, ThemeKit.MakeText(before, 13), box, ThemeKit.MakeText(after, 13, ThemeKit.Dim));
@@ -70,7 +70,7 @@ public sealed class SettingsPage : PageBase
         var box = new TextBox { Width = 64, Text = value.ToString() };
         box.LostFocus += (_, _) =>
         {
-            if (int.TryParse(box.Text.Trim(), out int n) && n >= min && n <= max) SaveChange(x => set(x, n));
+            if (int.TryParse(box.Text.Trim(), out int n) && n >= min && n <= max) { value = n; SaveChange(x => set(x, n)); }
             else box.Text = value.ToString();
         };
         return ThemeKit.Inline(8, ThemeKit.MakeText(before, 13), box, ThemeKit.MakeText(after, 13, ThemeKit.Dim));
