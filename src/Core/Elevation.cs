@@ -160,16 +160,19 @@ public static class Elevation
 				using (var stop = new CancellationTokenSource())
 				{
 					EventWaitHandle? handle = null;
+					RegisteredWaitHandle? wait = null;
 					try
 					{
 						// The user's Stop reaches the helper through a named event.
 						if (r.StopEvent != "" && EventWaitHandle.TryOpenExisting(r.StopEvent, out handle))
-							ThreadPool.RegisterWaitForSingleObject(handle, (_, _) => { try { stop.Cancel(); } catch { } }, null, -1, true);
+							wait = ThreadPool.RegisterWaitForSingleObject(handle, (_, _) => { try { stop.Cancel(); } catch { } }, null, -1, true);
 						var one = Uninstaller.RunLocal(app, r.Silent, stop.Token).result;
 						return new HelperReply { Ok = one.Ok, Message = one.Message, Cancelled = one.Cancelled };
 					}
 					finally
 					{
+						// A Stop that never came leaves the wait registered until it is taken back.
+						wait?.Unregister(null);
 						handle?.Dispose();
 					}
 				}
